@@ -53,17 +53,27 @@ namespace TFTPUtil
 		private Level EventLevel = Level.Info;
 		private Level LogLevel = Level.Info;
 
-		private struct ProcessStruct
+		private class TFTPServerProcessContainer
 		{
 			public System.Threading.Thread thread;
 			public TFTPServerProcess process;
 			public System.Threading.ThreadStart threadStart;
 
-			public ProcessStruct(ref System.Threading.Thread thread_, ref System.Threading.ThreadStart threadStart_, ref TFTPServerProcess process_)
+			public TFTPServerProcessContainer(ref System.Threading.Thread thread_, ref System.Threading.ThreadStart threadStart_, ref TFTPServerProcess process_)
 			{
 				this.thread = thread_;
 				this.process = process_;
 				this.threadStart = threadStart_;
+			}
+
+			/// <summary>Runs the transfer's StartListener on a background thread</summary>
+			public TFTPServerProcessContainer(TFTPServerProcess process_)
+			{
+				this.process = process_;
+				this.threadStart = new System.Threading.ThreadStart(process_.StartListener);
+				this.thread = new System.Threading.Thread(this.threadStart);
+				this.thread.IsBackground = true;
+				this.thread.Start();
 			}
 		}
 
@@ -163,7 +173,7 @@ namespace TFTPUtil
 			ResendIntervalSeconds = ResendInterval;
 			TimeoutSeconds = TimeoutInterval;
 			// The logger is rebuilt here so LoggingMethod below closes and replaces a fresh
-			// instance; LoggingLevel above was applied to the earlier instance.
+			// instance; LoggingMethod gives the new logger the LoggingLevel set above.
 			logger = new NSpring.Logging.Loggers.WindowsEventLogger(System.Reflection.Assembly.GetExecutingAssembly().GetName().Name);
 			this.LoggingMethod = LoggingMethodInfo;
 			// Blocked addresses must not be null here, because the BlockedIPs setter splits the
@@ -202,6 +212,7 @@ namespace TFTPUtil
 					mySocket.Shutdown(SocketShutdown.Receive);
 			}
 			catch(System.ObjectDisposedException) {}
+			catch(SocketException) {}
 			// CurrStates is cleared here without CurrStatesLock; the timer has already been
 			// disposed at this point.
 			CurrStates.Clear();
@@ -223,7 +234,7 @@ namespace TFTPUtil
 				{
 					// Closing the socket makes the blocking ReceiveFrom in StartReceive throw,
 					// which ends the receive loop.
-					mySocket.Shutdown(SocketShutdown.Both);
+					try{mySocket.Shutdown(SocketShutdown.Both);}catch(SocketException){}
 					mySocket.Close();
 				}
 			}
@@ -326,8 +337,7 @@ namespace TFTPUtil
 								this.CurrStates[List1[ii]].process.MyClose();
 							if (this.CurrStates[List1[ii]].thread != null)
 								this.CurrStates[List1[ii]].thread.Interrupt();
-							// These assignments change a copy, because the indexer returns a copy
-							// of a value-type element and does not update the stored entry.
+							// The entry's references are cleared before it leaves the list.
 							this.CurrStates[List1[ii]].threadStart = null;
 							this.CurrStates[List1[ii]].process = null;
 							this.CurrStates[List1[ii]].thread = null;
@@ -956,6 +966,7 @@ namespace TFTPUtil
 								this.AddMsg(NSpring.Logging.Level.Debug, "Someone tried changing the logger to some type we don't know: " + value[0]);
 								break;
 						}
+						logger.Level = this.LogLevel;
 						if (logger.IsOpen != true)
 						{
 							logger.Open();

@@ -14,7 +14,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Data;
 using NSpring.Logging;
-using NSpring.Logging.RollingBehaviors;
 
 namespace TFTPUtil
 {
@@ -41,7 +40,7 @@ namespace TFTPUtil
         private Level EventLevel = Level.Info;
 
         // This type is returned for each TFTP state that has something to display to the user
-        public event TFTPServerProcessEventHandler TFTPServerProcessEvent;
+        public event TFTPServer.TFTPServerProcessHandler TFTPServerProcessEvent;
 
         // This is the maximum number of bytes that we will recv at once. The largest TFTP packet would be 516 bytes
         // 	(four byte header, 512 byte data). 65468 = 65536 - 68, the largest packet size minus the UDP and IP headers
@@ -203,6 +202,7 @@ namespace TFTPUtil
 													// Just kill the winsock connection.
 				} //end if
 			}
+			catch(SocketException) {}
 			catch(ObjectDisposedException e)
 			{
 				System.Reflection.MethodBase m = new StackFrame().GetMethod();
@@ -238,7 +238,7 @@ namespace TFTPUtil
 			{
 				try
 				{
-					mySocket.Shutdown(SocketShutdown.Both);
+					try { mySocket.Shutdown(SocketShutdown.Both); } catch(SocketException) {}
 					mySocket.Close();
 				}
 				catch(ObjectDisposedException e)

@@ -2,6 +2,9 @@ using System;
 
 namespace TFTPUtil
 {
+	/// <summary>Transfer event delegate</summary>
+	public delegate void TFTPServerTransferEventHandler(object o, TFTPServerTransferEventArgs e);
+
 	/// <summary>
 	///		Summary description for TFTPServerTransferEventArgs.
 	///	</summary>
