@@ -471,12 +471,11 @@ namespace TFTPUtil
 					{
 						lock (this.CurrStatesLock)
 						{
-							// The first datagram is handed to the new process, and its events are
-							// hooked only afterwards, so events raised while this datagram is
-							// handled are not forwarded.
+							// The new process's events are hooked before the first datagram is
+							// handed to it, so a transfer that ends quickly forwards its events too.
+							newProcessContainer.process.TFTPServerProcessEvent += TFTPProcessEventListener;
 							newProcessContainer.process.ProcessDatagram(ReceivedBytes, NumBytesReceived, RemoteEndPoint);
 							this.OnTFTPServerTransferEvent(new TFTPServerTransferEventArgs(newProcessContainer.process));
-							newProcessContainer.process.TFTPServerProcessEvent += TFTPProcessEventListener;
 						}
 						ii = 10;
 					}

@@ -1346,9 +1346,10 @@ namespace TFTPUtil
 
 			AddMsg(Level.Info,"Sending get request for file " + Filename + " to " + Host + ":" + Port);
 
-			Send(RemoteEndPoint,(byte[])MyBytes.ToArray(Type.GetType("System.Byte")));
-
+			// The state must exist before the request leaves, the answer can come at once
 			State = CreateNewState(RemoteEndPoint,2,Filename,"octet",TransferSize);
+
+			Send(RemoteEndPoint,(byte[])MyBytes.ToArray(Type.GetType("System.Byte")));
 
         }//end GetFile
         /// <summary>
@@ -1455,9 +1456,9 @@ namespace TFTPUtil
 				
 				AddMsg(Level.Info,"Sending put request for file " + filename + " to " + Host);
 
-				Send(RemoteEndPoint,(byte[])MyBytes.ToArray(Type.GetType("System.Byte")));
-
 				State = CreateNewState(RemoteEndPoint,1,filename,"octet",TransferSize);
+
+				Send(RemoteEndPoint,(byte[])MyBytes.ToArray(Type.GetType("System.Byte")));
 			}
 			else
 				AddMsg(Level.Info,"File " + Filename.ToString() + " does not exist.");
