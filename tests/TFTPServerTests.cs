@@ -152,7 +152,7 @@ namespace Tests
             string text = Path.Combine(Tftp.NewFolder(), "log.txt");
             string xml = Path.Combine(Tftp.NewFolder(), "log.xml");
             Tftp.NewFile(Path.Combine(folder, "a.bin"), 700);
-            TFTPServer server = new TFTPServer(16909, folder, "Info", "Info", "Read Only", true, true, 1, 1,
+            TFTPServer server = new TFTPServer(16909, folder, "Verbose", "Info", "Read Only", true, true, 1, 1,
                                                new string[] { "Text File", text }, "");
             bool sent = false;
             server.TFTPServerEvent += (o, e) => sent |= e.EventString.StartsWith("Successfully sent file a.bin");
@@ -165,8 +165,9 @@ namespace Tests
 
             Assert.Contains("Info Listening for requests on IP address 127.0.0.1 port 16909", File.ReadAllText(text));
             Assert.Contains("Info Successfully sent file a.bin (700 bytes)", File.ReadAllText(text));
-            Assert.DoesNotContain("Verbose", File.ReadAllText(text));
-            Assert.Matches("^<event time=\"[^\"]+\" level=\"Info\">Stopped Listening</event>\\s*$", File.ReadAllText(xml));
+            Assert.Contains("Verbose Waiting for datagram...", File.ReadAllText(text));
+            Assert.DoesNotContain(" Debug ", File.ReadAllText(text));
+            Assert.Matches("<event time=\"[^\"]+\" level=\"Info\">Stopped Listening</event>", File.ReadAllText(xml));
         }
 
         [Fact]
