@@ -26,6 +26,14 @@ namespace Tests
             File.Delete(Path.Combine(folder, "v4.0", "gone.bin"));
             Package(folder, "v5.0", "Unknown", DigitalLynxSXKeys, "other.bin");
             Package(folder, "v6.0", "SAT2", "Length: 2000\r\nMemory: Flash\r\n", "nochecksum.bin");
+            // Indexes that end early: empty, after the description, and before any file
+            string[] indexes = { "", "SAT2 Firmware\r\n", "SAT2 Firmware\r\nVersion: 9.0\r\n" };
+            for (int i = 0; i < indexes.Length; i++)
+            {
+                string directory = Path.Combine(folder, "v" + (7 + i));
+                Directory.CreateDirectory(directory);
+                File.WriteAllText(Path.Combine(directory, FirmwareVersion.FirmwareIndexFile), indexes[i]);
+            }
             return folder;
         }
 
@@ -66,6 +74,7 @@ namespace Tests
             Assert.Equal(new[] { "1.0 DigitalLynxSX fpga.bin boot.bin", "2.0 SAT2 sat.bin" },
                          listed.Select(version => version.Version + " " + version.HardwareType + " " + string.Join(" ", version.FirmwareFiles.Select(file => file.FileName))));
             Assert.Equal(listed[1], Load(folder, "v2.0"));
+            Assert.Single(new HashSet<FirmwareFile>(listed[1].FirmwareFiles.Concat(Load(folder, "v2.0").FirmwareFiles)));
             Assert.Null(Load(folder, "v4.0"));
         }
 
@@ -129,7 +138,7 @@ namespace Tests
             string[] found = { "0", "SAT2", "SAT2_1" };
             Assert.Throws<TimeoutException>(() => Scripted(false));
             Assert.Throws<ArgumentException>(() => Scripted(true, new string[0]));
-            Assert.Throws<ArgumentOutOfRangeException>(() => Scripted(true, found, new string[0]).SendStartFirmwareUpdateCommand());
+            Assert.Throws<ArgumentException>(() => Scripted(true, found, new string[0]).SendStartFirmwareUpdateCommand());
             Assert.Throws<ArgumentException>(() => Scripted(true, found, new[] { "-1" }).SendStartFirmwareUpdateCommand());
             Assert.Throws<ArgumentException>(() => Scripted(true, found, new[] { "0", "020002F0FF" }).SendStartFirmwareUpdateCommand());
         }

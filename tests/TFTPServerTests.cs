@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using TFTPUtil;
 using Xunit;
@@ -50,6 +51,16 @@ namespace Tests
                 overwriting = Tftp.Start(16903, folder, "Read and Overwrite");
                 Assert.Equal(new byte[] { 0, 4, 0, 3 }, Tftp.Write(16903, "up.bin", second));
                 Tftp.WaitFor(() => Tftp.Holds(Path.Combine(folder, "up.bin"), second));
+
+                // A data packet too short for its header is dropped and the transfer goes on
+                using (Tftp.Peer peer = new Tftp.Peer(16903))
+                {
+                    peer.Send(Tftp.Request(2, "short.bin"));
+                    Assert.Equal(new byte[] { 0, 4, 0, 0 }, peer.Receive());
+                    peer.Send(new byte[] { 0, 3, 0 });
+                    peer.Send(Tftp.Packet(3, 1, new byte[] { 7 }));
+                    Assert.Equal(new byte[] { 0, 4, 0, 1 }, peer.Receive());
+                }
             }
             finally
             {
@@ -75,6 +86,18 @@ namespace Tests
                 Assert.Equal(new byte[] { 0, 5, 0, 0 }, Tftp.Reply(16905, Tftp.Request(1, "../a.bin")).Take(4));
                 // An unknown opcode is an illegal operation
                 Assert.Equal(new byte[] { 0, 5, 0, 4 }, Tftp.Reply(16905, Tftp.Packet(9, 0, new byte[0])).Take(4));
+                // A request without its mode gets the unknown error, and so does one with a mode unknown; an error
+                // the client sends back to that transfer is reported
+                Assert.Equal(new byte[] { 0, 5, 0, 0 }, Tftp.Reply(16905, Encoding.ASCII.GetBytes("\0\u0001a.bin\0")).Take(4));
+                bool reported = false;
+                server.TFTPServerEvent += (o, e) => reported |= e.EventString.StartsWith("Received TFTP error message \"no mode\"");
+                using (Tftp.Peer peer = new Tftp.Peer(16905))
+                {
+                    peer.Send(Encoding.ASCII.GetBytes("\0\u0001a.bin\0mail\0"));
+                    Assert.Equal(new byte[] { 0, 5, 0, 0 }, peer.Receive().Take(4));
+                    peer.Send(Tftp.Packet(5, 0, Encoding.ASCII.GetBytes("no mode\0")));
+                    Tftp.WaitFor(() => reported);
+                }
 
                 server.BlockedIPs = "127.0.0.2;127.0.0.1";
                 Assert.Null(Tftp.Reply(16905, Tftp.Request(1, "a.bin"), 1500));
@@ -97,7 +120,7 @@ namespace Tests
             TFTPServer client = new TFTPServer(16907, clientFolder);
             try
             {
-                client.GetFile("127.0.0.1", 16906, "a.bin", false, 1, 512);
+                client.GetFile("localhost", 16906, "a.bin", false, 1, 512);
                 Tftp.WaitFor(() => Tftp.Holds(Path.Combine(clientFolder, "a.bin"), served));
 
                 client.PutFile("127.0.0.1", 16906, clientFolder + "\\up.bin", false, 1, 512);

@@ -286,6 +286,7 @@ namespace TFTPUtil
 				if (se.ErrorCode == 10048)
 				{
 					this.AddMsg(Level.Exception, "Unable to start listening on " + myEndpoint.Address.ToString() + " port " + myEndpoint.Port.ToString() + ". There maybe another service listening on that port.");
+					mySocket.Close();
 				}
 				else
 				{
@@ -299,7 +300,9 @@ namespace TFTPUtil
 		private void StartCheckTimer()
 		{
 			// The timer first fires one second after start and then every second; every call
-			// replaces CheckTimer without disposing the one before it.
+			// disposes the CheckTimer before it and replaces it.
+			if (CheckTimer != null)
+				CheckTimer.Dispose();
 			CheckTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.CheckStates), null, 1000, 1000);
 		}
 
@@ -403,9 +406,9 @@ namespace TFTPUtil
 						}
 						if (!IsIP)
 						{
-							// A DNS failure here throws out of the receive loop and ends
-							// listening.
-							IPAddress[] DNSResults = Dns.GetHostAddresses(ClientHost);
+							// A DNS failure here drops the datagram, and listening goes on.
+							IPAddress[] DNSResults = new IPAddress[0];
+							try{DNSResults = Dns.GetHostAddresses(ClientHost);}catch(SocketException){}
 							foreach (IPAddress ipdns in DNSResults)
 							{
 								if (RemoteIpPEndPoint.Address.Equals(ipdns))
@@ -521,9 +524,11 @@ namespace TFTPUtil
 		private void SendCallback(System.IAsyncResult result)
 		{
 			Socket mySocket = (Socket)result.AsyncState;
-			// EndSendTo can throw there, for example after the socket has been closed, and nothing
-			// catches it.
-			mySocket.EndSendTo(result);
+			// EndSendTo throws when the send failed or the socket has been closed since; the packet
+			// is then lost, as it would be on the network.
+			try{mySocket.EndSendTo(result);}
+			catch(ObjectDisposedException){}
+			catch(SocketException){}
 		}
 
 		/// <summary>
@@ -543,6 +548,9 @@ namespace TFTPUtil
 		/// <summary>Create a TFTP Server Transfer which will connect to a remote TFTP server and download a file</summary>
 		public void GetFile(string Host, int Port, string Filename, bool Filesize, int Timeout, int TransferSize)
 		{
+			// A host name is resolved to an address of the listening socket's family. A name that does not
+			// resolve throws here, before anything changes.
+			IPEndPoint myRemoteIEP = new IPEndPoint(Array.Find(Dns.GetHostAddresses(Host), ip => ip.AddressFamily == myEndpoint.Address.AddressFamily), Port);
 			TFTPServerProcessContainer newProcessContainer = new TFTPServerProcessContainer(new TFTPServerProcess(this.FullPath, this.LogLevel, this.EventLevel, this.AllowRRQ, this.AllowWRQ, this.AllowWRQOverwrite, this.AllowOptions, this.RRQWRQStateCheck, this.ResendInterval, this.Timeout, this.logger, this.myEndpoint.Address));
 			this.OnTFTPServerTransferEvent(new TFTPServerTransferEventArgs(newProcessContainer.process));
 			newProcessContainer.process.TFTPServerProcessEvent += TFTPProcessEventListener;
@@ -550,9 +558,6 @@ namespace TFTPUtil
 			// accepts datagrams from this host.
 			this.ClientMode = true;
 			this.ClientHost = Host;
-			// This throws FormatException when Host is not an IP literal; that happens before the
-			// transfer is registered.
-			IPEndPoint myRemoteIEP = new IPEndPoint(IPAddress.Parse(Host), Port);
 			lock (CurrStatesLock)
 			{
 				CurrStates.Add(newProcessContainer);
@@ -563,8 +568,8 @@ namespace TFTPUtil
 				{
 					newProcessContainer.process.GetFile(Host, Port, Filename, Filesize, Timeout, TransferSize);
 					ii = 10;
-					// A new check timer is started, which replaces any timer running before
-					// without disposing it.
+					// A new check timer is started, which disposes and replaces any timer running
+					// before.
 					this.StartCheckTimer();
 				}
 				else
@@ -578,12 +583,14 @@ namespace TFTPUtil
 		/// <summary>Create a TFTP Server Transfer which will connect to a remote TFTP server and transfer a file</summary>
 		public void PutFile(string Host, int Port, string Filename, bool Filesize, int Timeout, int TransferSize)
 		{
+			// A host name is resolved to an address of the listening socket's family. A name that does not
+			// resolve throws here, before anything changes.
+			IPEndPoint myRemoteIEP = new IPEndPoint(Array.Find(Dns.GetHostAddresses(Host), ip => ip.AddressFamily == myEndpoint.Address.AddressFamily), Port);
 			TFTPServerProcessContainer newProcessContainer = new TFTPServerProcessContainer(new TFTPServerProcess(this.FullPath, this.LogLevel, this.EventLevel, this.AllowRRQ, this.AllowWRQ, this.AllowWRQOverwrite, this.AllowOptions, this.RRQWRQStateCheck, this.ResendInterval, this.Timeout, this.logger, this.myEndpoint.Address));
 			this.OnTFTPServerTransferEvent(new TFTPServerTransferEventArgs(newProcessContainer.process));
 			newProcessContainer.process.TFTPServerProcessEvent += TFTPProcessEventListener;
 			this.ClientMode = true;
 			this.ClientHost = Host;
-			IPEndPoint myRemoteIEP = new IPEndPoint(IPAddress.Parse(Host), Port);
 			lock (CurrStatesLock)
 			{
 				CurrStates.Add(newProcessContainer);

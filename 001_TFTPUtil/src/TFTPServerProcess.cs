@@ -347,7 +347,7 @@ namespace TFTPUtil
                                 State.ErrorMsg = "Timeout occured for " + State.TransferType + " request of file " + State.Filename + " from " + State.RemoteIPAddress;
                                 State.Close();
                             } 
-							else if((((DateTime.Now.Ticks-State.Timestamp)/10000000) > State.TimeoutSeconds) && (State.OriginalOpcode == 2)) 
+							else if((((DateTime.Now.Ticks-State.Timestamp)/10000000) > State.ResendIntervalSeconds) && (State.OriginalOpcode == 2)) 
 							{
 							  // Resend ACK datagrams to keep it from timing out
 								AddMsg(Level.Info,"Resending ACK to " + State.RemoteIPAddress + ":" + State.RemotePortNumber);
@@ -454,10 +454,12 @@ namespace TFTPUtil
 						}
 						if(!bfirst)
 						{
-							IPAddress [] hosts = Dns.GetHostAddresses(ClientHost);
+							// A failed lookup lets no one in, the loop goes on
+							IPAddress [] hosts = new IPAddress[0];
+							try{hosts = Dns.GetHostAddresses(ClientHost);}catch(SocketException){}
 							foreach(IPAddress h in hosts)
 							{
-								if(h == remid.Address)
+								if(h.Equals(remid.Address))
 								{
 									LetThemIn=true;
 								}
@@ -514,7 +516,7 @@ namespace TFTPUtil
                             } // End Check
                             // If the existing TID does not match, the file lies within the served directory and the type matches one
                             // we accept then we can create a new state, otherwise send an error
-                            else if (!Match && FoundOptions[0]!="" && (FoundOptions[1] == "octet" || FoundOptions[1] == "netascii") && IsWithinServedDirectory(FoundOptions[0])) 
+                            else if (!Match && FoundOptions.Length > 1 && FoundOptions[0]!="" && (FoundOptions[1] == "octet" || FoundOptions[1] == "netascii") && IsWithinServedDirectory(FoundOptions[0])) 
                             {
                                 // Our application/transfer level block size is 512 by default
                                 State = CreateNewState(RemoteEndPoint,opcode,FoundOptions[0],FoundOptions[1],DefaultBlockSize);
@@ -609,7 +611,7 @@ namespace TFTPUtil
                             } // End Check
                             // If the existing TID does not match, the file lies within the served directory and the type matches one
                             // we accept then we can create a new state, otherwise send an error
-                            else if (!Match && FoundOptions[0]!="" && (FoundOptions[1] == "octet" || FoundOptions[1] == "netascii") && IsWithinServedDirectory(FoundOptions[0])) 
+                            else if (!Match && FoundOptions.Length > 1 && FoundOptions[0]!="" && (FoundOptions[1] == "octet" || FoundOptions[1] == "netascii") && IsWithinServedDirectory(FoundOptions[0])) 
                             {
                                 // Our application/transfer level block size is 512 by default
                                 State = CreateNewState(RemoteEndPoint,opcode,FoundOptions[0],FoundOptions[1],DefaultBlockSize);
@@ -659,8 +661,9 @@ namespace TFTPUtil
 					AddMsg(Level.Verbose, ident.ToString() + ": Processing DATA for block " + ReceivedBytes[3] + " from " + endPointString);
                     if (Match) 
                     {
-                        // Check if a client took a legal sized packet and changed it to an illegal size packet
-                        if (NumBytesReceived <= State.BlockSize + 4) 
+                        // Check if a client took a legal sized packet and changed it to an illegal size packet, or sent one
+                        // too short for its header
+                        if (NumBytesReceived >= 4 && NumBytesReceived <= State.BlockSize + 4) 
                         {
                             try 
                             {
@@ -747,7 +750,7 @@ namespace TFTPUtil
                             // This client decided to not send us the correct sized packets per the is different than the size they
                             // negotiated during connection setup through the options settings, so we will ignore the packet completly
                             // as it is bogus
-                            AddMsg(Level.Info,"" + endPointString + " sent us more data than we expected, dropping packet.");
+                            AddMsg(Level.Info,"" + endPointString + " sent us a data packet of a size we did not expect, dropping packet.");
                             return;
 
                         } // End Size IF
@@ -836,7 +839,8 @@ namespace TFTPUtil
                 case 5: // ERROR packet
                     lock(CurrStatesLock) 
                     {
-                        State.ErrorOccurred = true;
+                        if (State != null)
+                            State.ErrorOccurred = true;
                     }
                     ArrayList Bytes = new ArrayList(5);
                     // The error message has to be one byte smaller than the packet size without the packet size header and the packet digit
@@ -855,7 +859,8 @@ namespace TFTPUtil
                     string Msg = Encoding.ASCII.GetString((byte[])Bytes.ToArray(System.Type.GetType("System.Byte")));
                     lock(CurrStatesLock) 
                     {
-                        State.ErrorMsg = "Received TFTP error message \"" + Msg + "\" from " + endPointString;
+                        if (State != null)
+                            State.ErrorMsg = "Received TFTP error message \"" + Msg + "\" from " + endPointString;
                     }
                     AddMsg(Level.Info,"Received TFTP error message \"" + Msg + "\" from " + endPointString);
                     StopListener();
@@ -1073,6 +1078,10 @@ namespace TFTPUtil
 				// but if the TFTP client kills the connection I do not have a chance to check state and
 				// exit the connection, so the client will block on this method.
             }
+            catch (SocketException)
+            {
+				// A send that failed is not retried here; the transfer's resend or timeout deals with it.
+            }
 
 		} // end SendCallback
 
@@ -1271,7 +1280,7 @@ namespace TFTPUtil
         {
 			this.ClientMode = true;
 			this.ClientHost = Host;
-            IPEndPoint RemoteEndPoint = new IPEndPoint(IPAddress.Parse(Host),Port);
+            IPEndPoint RemoteEndPoint = new IPEndPoint(Array.Find(Dns.GetHostAddresses(Host), ip => ip.AddressFamily == myEndpoint.Address.AddressFamily),Port);
 
             ArrayList MyBytes = new ArrayList(20);
             MyBytes.Add(Convert.ToByte(0));
@@ -1374,7 +1383,7 @@ namespace TFTPUtil
 				this.PutClientMode=true;
 				this.ClientHost = Host;
 
-				IPEndPoint RemoteEndPoint = new IPEndPoint(IPAddress.Parse(Host),Port);
+				IPEndPoint RemoteEndPoint = new IPEndPoint(Array.Find(Dns.GetHostAddresses(Host), ip => ip.AddressFamily == myEndpoint.Address.AddressFamily),Port);
 
 				ArrayList MyBytes = new ArrayList(20);
 				MyBytes.Add(Convert.ToByte(0));

@@ -85,8 +85,8 @@ namespace FirmwareUpdater
         {
             IList<string> response = _commandConnection.SendCommand("-SendBinaryCommand " + HardwareSubSystemName + " 010002F0AA");
             // The first response word is the status, with "0" meaning success; an empty response
-            // throws here.
-            if (response[0] != "0")
+            // means the send failed.
+            if (response.Count == 0 || response[0] != "0")
             {
                 throw new ArgumentException("Failed to send firmware update command to " + HardwareSubSystemName);
             }

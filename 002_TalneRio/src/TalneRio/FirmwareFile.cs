@@ -57,8 +57,7 @@ namespace TalneRio
         }
 
         /// <summary>
-        /// Description is kept outside the parameter map, so Equals ignores it even though
-        /// GetHashCode includes it.
+        /// Description is kept outside the parameter map, so Equals and GetHashCode ignore it.
         /// </summary>
         public string FileDescription { get; set; }
 
@@ -136,16 +135,13 @@ namespace TalneRio
         }
 
         /// <summary>
-        /// Folds in the dictionary's reference hash, so two files that Equals reports equal can
-        /// still hash differently.
+        /// Folds in the parameter values only, so two files that Equals reports equal hash the same.
         /// </summary>
         public override int GetHashCode()
         {
             var hashCode = -1949214138;
-            hashCode = hashCode * -1521134295 + EqualityComparer<Dictionary<string, string>>.Default.GetHashCode(_firmwareParameters);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(FileName);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(FileVersion);
-            hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(FileDescription);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(FileDestinationMemoryType);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(FileDestinationMemoryAddress);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(FileChecksum);

@@ -63,9 +63,8 @@ namespace TalneRio
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(Version);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(HardwareType);
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(FirmwareDescription);
-            // Hashes the list reference, not its contents, so equal versions with separate lists
-            // can hash differently.
-            hashCode = hashCode * -1521134295 + EqualityComparer<IList<FirmwareFile>>.Default.GetHashCode(FirmwareFiles);
+            // Hashes the files in order, as Equals compares them.
+            hashCode = FirmwareFiles.Aggregate(hashCode, (fileHash, file) => fileHash * -1521134295 + file.GetHashCode());
             hashCode = hashCode * -1521134295 + EqualityComparer<string>.Default.GetHashCode(FirmwareDirectory);
             return hashCode;
         }

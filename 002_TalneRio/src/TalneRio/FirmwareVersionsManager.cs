@@ -107,14 +107,14 @@ namespace TalneRio
             parsedVersion.FirmwareDescription = fileContents.ReadLine();
             // The hardware type is the text before "Firmware" with spaces removed, so "Digital
             // Lynx SX Firmware" gives "DigitalLynxSX".
-            Match hardwareTypeMatch = Regex.Match(parsedVersion.FirmwareDescription, @"(.+)\s+Firmware.*");
+            Match hardwareTypeMatch = Regex.Match(parsedVersion.FirmwareDescription ?? string.Empty, @"(.+)\s+Firmware.*");
             if (hardwareTypeMatch.Success)
             {
                 parsedVersion.HardwareType = hardwareTypeMatch.Groups[1].ToString().Replace(" ", string.Empty);
             }
             // Takes only the first two numeric parts of the version, so "Version: 3.2.1" yields
             // "3.2".
-            Match versionMatch = Regex.Match(fileContents.ReadLine(), @"Version:\s+(\d+\.\d+)");
+            Match versionMatch = Regex.Match(fileContents.ReadLine() ?? string.Empty, @"Version:\s+(\d+\.\d+)");
             if (versionMatch.Success)
             {
                 parsedVersion.Version = versionMatch.Groups[1].ToString();
@@ -122,9 +122,9 @@ namespace TalneRio
 
             // Split the contents by the * for the firmware files and then again at the endline
             string remainingContents = fileContents.ReadToEnd();
-            // Throws when the rest of the file has no "*"; the text before the first "*" splits
-            // into an empty entry that the length check drops.
-            string[] allfwLines = remainingContents.Substring(remainingContents.IndexOf("*")).Split('*');
+            // A rest with no "*" lists no files; the text before the first "*" splits into an empty
+            // entry that the length check drops.
+            string[] allfwLines = remainingContents.Contains("*") ? remainingContents.Substring(remainingContents.IndexOf("*")).Split('*') : new string[0];
             foreach (string fwFileDescription in allfwLines)
             {
                 string[] fwFileParams = fwFileDescription.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);

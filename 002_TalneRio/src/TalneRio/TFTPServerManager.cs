@@ -143,8 +143,12 @@ namespace TalneRio
             {
                 TFTPServerShutdown();
             }
-            // Threads are aborted after the listeners are told to stop and shutdown is reported.
-            foreach (Thread tftpThread in TFTPServerThreads)
+            // Threads are aborted after the listeners are told to stop and shutdown is reported. The
+            // lists are emptied first, as the calling thread may be one of those aborted.
+            object[] tftpThreads = TFTPServerThreads.ToArray();
+            TFTPServers.Clear();
+            TFTPServerThreads.Clear();
+            foreach (Thread tftpThread in tftpThreads)
             {
                 if (tftpThread != null)
                 {
@@ -179,12 +183,12 @@ namespace TalneRio
                     }
                 }
             }
-            catch (Exception eUnknown)
+            catch (Exception)
             {
                 // Stops anything already started before rethrowing, so a partial start does not
                 // leave listeners running.
                 StopTFTPServers();
-                throw eUnknown;
+                throw;
             }
         }
 
@@ -205,6 +209,11 @@ namespace TalneRio
                 // Current throws before the first MoveNext and after the end; that is caught so
                 // the walk can still proceed.
                 fwFile = (FirmwareFile)_currentFirmwareFile.Current;
+                // A repeated request for the current file is a retry and keeps the walk where it is.
+                if (filename.Equals(fwFile.FileName))
+                {
+                    return;
+                }
                 if (!filename.Equals(fwFile.FileName) && TFTPTransferEvents != null)
                 {
                     if (filename.Equals(FirmwareUpdateFailureFilename))
