@@ -550,7 +550,7 @@ namespace TFTPUtil
 		{
 			// A host name is resolved to an address of the listening socket's family. A name that does not
 			// resolve throws here, before anything changes.
-			IPEndPoint myRemoteIEP = new IPEndPoint(Array.Find(Dns.GetHostAddresses(Host), ip => ip.AddressFamily == myEndpoint.Address.AddressFamily), Port);
+			IPEndPoint myRemoteIEP = new IPEndPoint(TFTPServerProcess.HostAddress(Host, myEndpoint.Address.AddressFamily), Port);
 			TFTPServerProcessContainer newProcessContainer = new TFTPServerProcessContainer(new TFTPServerProcess(this.FullPath, this.LogLevel, this.EventLevel, this.AllowRRQ, this.AllowWRQ, this.AllowWRQOverwrite, this.AllowOptions, this.RRQWRQStateCheck, this.ResendInterval, this.Timeout, this.logger, this.myEndpoint.Address));
 			this.OnTFTPServerTransferEvent(new TFTPServerTransferEventArgs(newProcessContainer.process));
 			newProcessContainer.process.TFTPServerProcessEvent += TFTPProcessEventListener;
@@ -585,7 +585,7 @@ namespace TFTPUtil
 		{
 			// A host name is resolved to an address of the listening socket's family. A name that does not
 			// resolve throws here, before anything changes.
-			IPEndPoint myRemoteIEP = new IPEndPoint(Array.Find(Dns.GetHostAddresses(Host), ip => ip.AddressFamily == myEndpoint.Address.AddressFamily), Port);
+			IPEndPoint myRemoteIEP = new IPEndPoint(TFTPServerProcess.HostAddress(Host, myEndpoint.Address.AddressFamily), Port);
 			TFTPServerProcessContainer newProcessContainer = new TFTPServerProcessContainer(new TFTPServerProcess(this.FullPath, this.LogLevel, this.EventLevel, this.AllowRRQ, this.AllowWRQ, this.AllowWRQOverwrite, this.AllowOptions, this.RRQWRQStateCheck, this.ResendInterval, this.Timeout, this.logger, this.myEndpoint.Address));
 			this.OnTFTPServerTransferEvent(new TFTPServerTransferEventArgs(newProcessContainer.process));
 			newProcessContainer.process.TFTPServerProcessEvent += TFTPProcessEventListener;

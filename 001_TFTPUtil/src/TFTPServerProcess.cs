@@ -1039,6 +1039,14 @@ namespace TFTPUtil
 
         }//end CreateNewState
 
+        /// <summary>
+        /// Resolves a host name or IP literal to its first address of the given family; a name that does not resolve throws
+        /// </summary>
+        internal static IPAddress HostAddress(string Host, AddressFamily Family)
+        {
+            return Array.Find(Dns.GetHostAddresses(Host), ip => ip.AddressFamily == Family);
+        }//end HostAddress
+
         public TFTPState CurrState
         {
             get { return State; }
@@ -1280,7 +1288,7 @@ namespace TFTPUtil
         {
 			this.ClientMode = true;
 			this.ClientHost = Host;
-            IPEndPoint RemoteEndPoint = new IPEndPoint(Array.Find(Dns.GetHostAddresses(Host), ip => ip.AddressFamily == myEndpoint.Address.AddressFamily),Port);
+            IPEndPoint RemoteEndPoint = new IPEndPoint(HostAddress(Host, myEndpoint.Address.AddressFamily),Port);
 
             ArrayList MyBytes = new ArrayList(20);
             MyBytes.Add(Convert.ToByte(0));
@@ -1383,7 +1391,7 @@ namespace TFTPUtil
 				this.PutClientMode=true;
 				this.ClientHost = Host;
 
-				IPEndPoint RemoteEndPoint = new IPEndPoint(Array.Find(Dns.GetHostAddresses(Host), ip => ip.AddressFamily == myEndpoint.Address.AddressFamily),Port);
+				IPEndPoint RemoteEndPoint = new IPEndPoint(HostAddress(Host, myEndpoint.Address.AddressFamily),Port);
 
 				ArrayList MyBytes = new ArrayList(20);
 				MyBytes.Add(Convert.ToByte(0));

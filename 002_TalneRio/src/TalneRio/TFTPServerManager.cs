@@ -214,7 +214,7 @@ namespace TalneRio
                 {
                     return;
                 }
-                if (!filename.Equals(fwFile.FileName) && TFTPTransferEvents != null)
+                if (TFTPTransferEvents != null)
                 {
                     if (filename.Equals(FirmwareUpdateFailureFilename))
                     {
