@@ -84,7 +84,6 @@ namespace TFTPUtil
 		private bool ClientMode;
 		private string ClientHost;
 		private System.Net.IPAddress[] BadIPs;
-		private System.Threading.Thread testthread;
 		
 		/// <summary>Server event delegate</summary>
 		public event TFTPServerEventHandler TFTPServerEvent;
@@ -317,7 +316,7 @@ namespace TFTPUtil
 			{
 				if (this.CurrStates.Count > 0)
 				{
-					List<int> List1 = new List<int>(this.CurrStates.Count);
+					List<int> RemoveIndices = new List<int>(this.CurrStates.Count);
 					for (int ii = 0; ii < this.CurrStates.Count; ii++)
 					{
 						if (this.CurrStates[ii].process != null && this.CurrStates[ii].process.IsListening)
@@ -326,25 +325,25 @@ namespace TFTPUtil
 						}
 						else
 						{
-							List1.Add(ii);
+							RemoveIndices.Add(ii);
 						}
 					}
 					// Removal goes in reverse index order so that each RemoveAt leaves the lower
 					// indices still to be removed where they are.
-					for (int ii = List1.Count - 1; ii >= 0; ii--)
+					for (int ii = RemoveIndices.Count - 1; ii >= 0; ii--)
 					{
 						try
 						{
-							this.AddMsg(NSpring.Logging.Level.Verbose, "Removing state at index " + List1[ii].ToString());
-							if (this.CurrStates[List1[ii]].process != null)
-								this.CurrStates[List1[ii]].process.MyClose();
-							if (this.CurrStates[List1[ii]].thread != null)
-								this.CurrStates[List1[ii]].thread.Interrupt();
+							this.AddMsg(NSpring.Logging.Level.Verbose, "Removing state at index " + RemoveIndices[ii].ToString());
+							if (this.CurrStates[RemoveIndices[ii]].process != null)
+								this.CurrStates[RemoveIndices[ii]].process.MyClose();
+							if (this.CurrStates[RemoveIndices[ii]].thread != null)
+								this.CurrStates[RemoveIndices[ii]].thread.Interrupt();
 							// The entry's references are cleared before it leaves the list.
-							this.CurrStates[List1[ii]].threadStart = null;
-							this.CurrStates[List1[ii]].process = null;
-							this.CurrStates[List1[ii]].thread = null;
-							this.CurrStates.RemoveAt(List1[ii]);
+							this.CurrStates[RemoveIndices[ii]].threadStart = null;
+							this.CurrStates[RemoveIndices[ii]].process = null;
+							this.CurrStates[RemoveIndices[ii]].thread = null;
+							this.CurrStates.RemoveAt(RemoveIndices[ii]);
 							this.AddMsg(NSpring.Logging.Level.Debug, "CheckStates Count after " + this.CurrStates.Count.ToString());
 						}
 						catch
@@ -387,8 +386,8 @@ namespace TFTPUtil
 				}
 				if (Received)
 				{
-					IPEndPoint RemoteIpPEndPoint = (IPEndPoint)RemoteEndPoint;
-					this.AddMsg(Level.Verbose, "Received datagram from " + RemoteIpPEndPoint.Address.ToString() + ":" + RemoteIpPEndPoint.Port.ToString());
+					IPEndPoint RemoteIPEndPoint = (IPEndPoint)RemoteEndPoint;
+					this.AddMsg(Level.Verbose, "Received datagram from " + RemoteIPEndPoint.Address.ToString() + ":" + RemoteIPEndPoint.Port.ToString());
 					bool OKtoProcess = true;
 					// In client mode only datagrams from ClientHost are accepted. ClientHost is
 					// first tried as an IP literal and otherwise resolved through DNS on every
@@ -400,7 +399,7 @@ namespace TFTPUtil
 						bool IsIP = false;
 						IPAddress CheckIP;
 						IsIP = IPAddress.TryParse(ClientHost, out CheckIP);
-						if (CheckIP != null && IsIP && RemoteIpPEndPoint.Address.Equals(CheckIP))
+						if (CheckIP != null && IsIP && RemoteIPEndPoint.Address.Equals(CheckIP))
 						{
 							OKtoProcess = true;
 						}
@@ -411,7 +410,7 @@ namespace TFTPUtil
 							try{DNSResults = Dns.GetHostAddresses(ClientHost);}catch(SocketException){}
 							foreach (IPAddress ipdns in DNSResults)
 							{
-								if (RemoteIpPEndPoint.Address.Equals(ipdns))
+								if (RemoteIPEndPoint.Address.Equals(ipdns))
 								{
 									OKtoProcess = true;
 								}
@@ -426,7 +425,7 @@ namespace TFTPUtil
 						this.AddMsg(Level.Debug, "Checking to see if IP is in list of bad IPs");
 						foreach (IPAddress ipdns in BadIPs)
 						{
-							if (RemoteIpPEndPoint.Address.Equals(ipdns))
+							if (RemoteIPEndPoint.Address.Equals(ipdns))
 							{
 								BlockedIP = true;
 							}
@@ -437,11 +436,11 @@ namespace TFTPUtil
 					{
 						if (BlockedIP == false)
 						{
-							ProcessDatagram(ByteBuffer, NumBytesReceived, RemoteIpPEndPoint);
+							ProcessDatagram(ByteBuffer, NumBytesReceived, RemoteIPEndPoint);
 						}
 						else
 						{
-							this.AddMsg(NSpring.Logging.Level.Info, "Blocking TFTP request from " + RemoteIpPEndPoint.Address.ToString());
+							this.AddMsg(NSpring.Logging.Level.Info, "Blocking TFTP request from " + RemoteIPEndPoint.Address.ToString());
 						}
 					}
 				}
@@ -455,7 +454,7 @@ namespace TFTPUtil
 		private void ProcessDatagram(byte[] ReceivedBytes, int NumBytesReceived, IPEndPoint RemoteEndPoint)
 		{
 			// Send back a response.
-			int OpCode = Convert.ToInt16(ReceivedBytes[1]);
+			int OpCode = ReceivedBytes[1];
 			string PrintRemoteEndPoint = RemoteEndPoint.Address.ToString() + ":" + RemoteEndPoint.Port.ToString();
 			this.AddMsg(Level.Verbose, "Found Opcode " + OpCode.ToString() + " from " + PrintRemoteEndPoint);
 			if (OpCode == 1 | OpCode == 2)
@@ -1026,10 +1025,10 @@ namespace TFTPUtil
 				IPAddress[] tmpIPs = new IPAddress[newIPs.Length];
 				foreach (string newIP in newIPs)
 				{
-					IPAddress newIPAddre;
-					if (IPAddress.TryParse(newIP, out newIPAddre))
+					IPAddress newIPAddress;
+					if (IPAddress.TryParse(newIP, out newIPAddress))
 					{
-						tmpIPs[count] = newIPAddre;
+						tmpIPs[count] = newIPAddress;
 						count++;
 					}
 				}
