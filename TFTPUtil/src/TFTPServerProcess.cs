@@ -95,11 +95,9 @@ namespace TFTPUtil
         /// 
         public TFTPServerProcess() 
         {
-			System.Random r = new Random();
-
 			// create the endpoint we intend to listen on
             IPHostEntry IPHost = Dns.GetHostEntry(Dns.GetHostName());
-			myEndpoint = new IPEndPoint(IPHost.AddressList[0],Convert.ToInt32(null)); //0 for OS assigned port
+			myEndpoint = new IPEndPoint(IPHost.AddressList[0],0); //0 for OS assigned port
 				
         }//end ctor TFTPServerProcess
 
@@ -146,17 +144,15 @@ namespace TFTPUtil
             bool AllowRRQ, bool AllowWRQ, bool AllowWRQOverwrite, bool AllowTFTPOptions,
             bool CheckReadWriteState, int ResendInterval, int TimeoutInterval,NSpring.Logging.Logger logger,IPAddress srvaddr) 
         {
-			Random r = new Random();
-
 			// create the endpoint we intend to listen on
 			IPHostEntry IPHost = Dns.GetHostEntry(Dns.GetHostName());
-			myEndpoint = new IPEndPoint(IPHost.AddressList[0],Convert.ToInt32(null)); //0 for OS assigned port
+			myEndpoint = new IPEndPoint(IPHost.AddressList[0],0); //0 for OS assigned port
 
 			for(int i=0;i<IPHost.AddressList.Length;i++)
 			{
 				if(IPHost.AddressList[i].Equals(srvaddr))
 				{
-					myEndpoint = new IPEndPoint(IPHost.AddressList[i],Convert.ToInt32(null)); //0 for OS assigned port
+					myEndpoint = new IPEndPoint(IPHost.AddressList[i],0); //0 for OS assigned port
 					i = IPHost.AddressList.Length;
 				}
 			}
@@ -395,9 +391,9 @@ namespace TFTPUtil
 			
             while (Loop) 
             {
-				bool bExceptionOccured = false;
+				bool bReceived = false;
                 Byte[] ReceivedBytes = new Byte[MaxRecvSize]; 
-                EndPoint RemoteEndPoint = (EndPoint)(new IPEndPoint(IPAddress.Any,0));
+                EndPoint RemoteEndPoint = new IPEndPoint(IPAddress.Any,0);
 
                 AddMsg(Level.Verbose, "Waiting for datagram...");
                 
@@ -406,7 +402,7 @@ namespace TFTPUtil
                 try
                 {
                     NumReceivedBytes = mySocket.ReceiveFrom(ReceivedBytes, ref RemoteEndPoint);
-					bExceptionOccured = true;
+					bReceived = true;
                 }
                 catch(Exception e)
                 {
@@ -428,7 +424,7 @@ namespace TFTPUtil
 					}
                 }
 
-                if (bExceptionOccured) 
+                if (bReceived) 
                 {
 					IPEndPoint remid = (IPEndPoint)RemoteEndPoint;
 
@@ -469,7 +465,7 @@ namespace TFTPUtil
 					if(LetThemIn)
 						this.ProcessDatagram(ReceivedBytes,NumReceivedBytes,remid);
 
-                }  // bExceptionOccured if
+                }  // bReceived if
             } // loop
 
         } // End StartReceive
@@ -480,7 +476,7 @@ namespace TFTPUtil
         public void ProcessDatagram(Byte[] ReceivedBytes, int NumBytesReceived, IPEndPoint RemoteEndPoint) 
         {
             // get the opcode for the incoming datagram
-            int opcode = Convert.ToInt16(ReceivedBytes[1]);
+            int opcode = ReceivedBytes[1];
 
             string endPointString = RemoteEndPoint.Address.ToString() + ":" + RemoteEndPoint.Port;
                     
@@ -750,7 +746,7 @@ namespace TFTPUtil
                             // This client decided to not send us the correct sized packets per the is different than the size they
                             // negotiated during connection setup through the options settings, so we will ignore the packet completly
                             // as it is bogus
-                            AddMsg(Level.Info,"" + endPointString + " sent us a data packet of a size we did not expect, dropping packet.");
+                            AddMsg(Level.Info,endPointString + " sent us a data packet of a size we did not expect, dropping packet.");
                             return;
 
                         } // End Size IF
@@ -856,7 +852,7 @@ namespace TFTPUtil
                         }
                     }
                     
-                    string Msg = Encoding.ASCII.GetString((byte[])Bytes.ToArray(System.Type.GetType("System.Byte")));
+                    string Msg = Encoding.ASCII.GetString((byte[])Bytes.ToArray(typeof(byte)));
                     lock(CurrStatesLock) 
                     {
                         if (State != null)
@@ -879,9 +875,9 @@ namespace TFTPUtil
                     {
                         try 
                         {
-                            for (int firstbyte = 2; firstbyte < FoundOptions.Length; firstbyte += 2) 
+                            for (int optionIndex = 2; optionIndex < FoundOptions.Length; optionIndex += 2) 
                             {
-                                switch (FoundOptions[firstbyte].ToLower()) 
+                                switch (FoundOptions[optionIndex].ToLower()) 
                                 {
                                     case "multicast":
                                         break;
@@ -912,7 +908,7 @@ namespace TFTPUtil
 										}
                                         break;
                                     default:
-                                        AddMsg(Level.Debug,"Found unknown option: " + FoundOptions[firstbyte]);
+                                        AddMsg(Level.Debug,"Found unknown option: " + FoundOptions[optionIndex]);
                                         break;
                                 }
                             }
@@ -1078,7 +1074,7 @@ namespace TFTPUtil
         {
             try
             {
-				int bytesSent = ((Socket)result.AsyncState).EndSendTo(result);
+				((Socket)result.AsyncState).EndSendTo(result);
             }
             catch (ObjectDisposedException)
             {
@@ -1111,7 +1107,7 @@ namespace TFTPUtil
 				if(ReceivedBytes[i]==0) 
 				{  
 					// Now copy the bytes we were saving as one of the options into that options position
-					result.Add(Encoding.ASCII.GetString((byte[])Bytes.ToArray(System.Type.GetType("System.Byte"))));
+					result.Add(Encoding.ASCII.GetString((byte[])Bytes.ToArray(typeof(byte))));
 					Bytes.Clear();
 				} 
 				else // This is the body of an option, keep adding to the options
@@ -1120,7 +1116,7 @@ namespace TFTPUtil
 				}
 			} // end for
 			// Return our options array
-			return (string[])result.ToArray(System.Type.GetType("System.String"));
+			return (string[])result.ToArray(typeof(string));
 		}//end FindOptions
 
         /// <summary>
@@ -1148,9 +1144,9 @@ namespace TFTPUtil
                     MyBytes.Add(Convert.ToByte(0));
                     MyBytes.Add(Convert.ToByte(6));
                     // Determine if the client sent us any options that we can and should respond to
-                    for (int firstbyte = 2;firstbyte<FoundOptions.Length;firstbyte += 2) 
+                    for (int optionIndex = 2;optionIndex<FoundOptions.Length;optionIndex += 2) 
                     {
-                        string cOption = FoundOptions[firstbyte].ToLower();
+                        string cOption = FoundOptions[optionIndex].ToLower();
                     
                         switch (cOption) 
                         {
@@ -1165,8 +1161,7 @@ namespace TFTPUtil
                                     MyBytes.Add(Convert.ToByte('z'));
                                     MyBytes.Add(Convert.ToByte('e'));
                                     MyBytes.Add(Convert.ToByte(0));
-                                    System.Text.Encoding enc = System.Text.ASCIIEncoding.ASCII;
-                                    byte[] OACK_Size = enc.GetBytes(this.State.Filesize.ToString());
+                                    byte[] OACK_Size = Encoding.ASCII.GetBytes(this.State.Filesize.ToString());
                                     for(int size = 0;size<OACK_Size.Length;size++)
                                     {
                                         MyBytes.Add(OACK_Size[size]);
@@ -1176,7 +1171,7 @@ namespace TFTPUtil
                                     if (!ClientMode && State.TransferType=="write")
                                     {
 									    // Get the total file length and save it here, since the client gives us the byte length [tsize 100]
-										State.FileLength = Convert.ToInt32(FoundOptions[firstbyte+1]);
+										State.FileLength = Convert.ToInt32(FoundOptions[optionIndex+1]);
 									}
                                     AddMsg(Level.Debug,"sending tsize = " + State.Filesize);
                                     AddMsg(Level.Debug,"Setup tsize reponse");
@@ -1184,7 +1179,7 @@ namespace TFTPUtil
                                 break;
                             case "timeout":
 								AddMsg(Level.Verbose, "Found timeout option");
-                                int timeout_option = Convert.ToInt32(FoundOptions[firstbyte + 1]);
+                                int timeout_option = Convert.ToInt32(FoundOptions[optionIndex + 1]);
                                 AddMsg(Level.Debug,"Timeout = " + timeout_option);
                                 if(timeout_option >= 1 && timeout_option <=255) 
                                 {
@@ -1211,7 +1206,7 @@ namespace TFTPUtil
                                 break;
                             case "blksize": // Allow the server to adjust the size of the messages sent to receive whole blocks of data
 								AddMsg(Level.Verbose,"Found blksize option");
-								int blksize_option = Convert.ToInt32(FoundOptions[firstbyte + 1]);
+								int blksize_option = Convert.ToInt32(FoundOptions[optionIndex + 1]);
 								AddMsg(Level.Debug,"Blksize option = " + blksize_option);
 								if(blksize_option >= 8 && blksize_option <= 65464) 
 								{
@@ -1245,7 +1240,7 @@ namespace TFTPUtil
 								AddMsg(Level.Verbose,"Found sbroadcast option");
 								break;
                             default:
-                                AddMsg(Level.Debug,"Found unknown option: " + FoundOptions[firstbyte]);
+                                AddMsg(Level.Debug,"Found unknown option: " + FoundOptions[optionIndex]);
                                 break;
                         }
                     }
@@ -1257,7 +1252,7 @@ namespace TFTPUtil
                         // to this OACK
 						AddMsg(Level.Verbose, "Sending OACK to " + RemoteEndPoint.Address.ToString() + ":" + RemoteEndPoint.Port);
  
-                        Send(RemoteEndPoint,(byte[])MyBytes.ToArray(Type.GetType("System.Byte")));
+                        Send(RemoteEndPoint,(byte[])MyBytes.ToArray(typeof(byte)));
 
 						this.sentOACK = true;
 
@@ -1302,35 +1297,35 @@ namespace TFTPUtil
                     
             MyBytes.Add(Convert.ToByte(0));
 				
-            MyBytes.Add(Convert.ToByte(Convert.ToChar("o")));
-            MyBytes.Add(Convert.ToByte(Convert.ToChar("c")));
-            MyBytes.Add(Convert.ToByte(Convert.ToChar("t")));
-            MyBytes.Add(Convert.ToByte(Convert.ToChar("e")));
-            MyBytes.Add(Convert.ToByte(Convert.ToChar("t")));
+            MyBytes.Add(Convert.ToByte('o'));
+            MyBytes.Add(Convert.ToByte('c'));
+            MyBytes.Add(Convert.ToByte('t'));
+            MyBytes.Add(Convert.ToByte('e'));
+            MyBytes.Add(Convert.ToByte('t'));
             MyBytes.Add(Convert.ToByte(0));
 
             if(Filesize)
             {
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("t")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("s")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("i")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("z")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("e")));
+                MyBytes.Add(Convert.ToByte('t'));
+                MyBytes.Add(Convert.ToByte('s'));
+                MyBytes.Add(Convert.ToByte('i'));
+                MyBytes.Add(Convert.ToByte('z'));
+                MyBytes.Add(Convert.ToByte('e'));
                 MyBytes.Add(Convert.ToByte(0));
 
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("0")));
+                MyBytes.Add(Convert.ToByte('0'));
                 MyBytes.Add(Convert.ToByte(0));
 
             }
             if(TransferSize != DefaultBlockSize)
             {
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("b")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("l")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("k")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("s")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("i")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("z")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("e")));
+                MyBytes.Add(Convert.ToByte('b'));
+                MyBytes.Add(Convert.ToByte('l'));
+                MyBytes.Add(Convert.ToByte('k'));
+                MyBytes.Add(Convert.ToByte('s'));
+                MyBytes.Add(Convert.ToByte('i'));
+                MyBytes.Add(Convert.ToByte('z'));
+                MyBytes.Add(Convert.ToByte('e'));
                 MyBytes.Add(Convert.ToByte(0));
 
                 string s = TransferSize.ToString();
@@ -1344,13 +1339,13 @@ namespace TFTPUtil
             // The timeout option is only sent when it differs from 1
             if(Timeout != 1)
             {
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("t")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("i")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("m")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("e")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("o")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("u")));
-                MyBytes.Add(Convert.ToByte(Convert.ToChar("t")));
+                MyBytes.Add(Convert.ToByte('t'));
+                MyBytes.Add(Convert.ToByte('i'));
+                MyBytes.Add(Convert.ToByte('m'));
+                MyBytes.Add(Convert.ToByte('e'));
+                MyBytes.Add(Convert.ToByte('o'));
+                MyBytes.Add(Convert.ToByte('u'));
+                MyBytes.Add(Convert.ToByte('t'));
                 MyBytes.Add(Convert.ToByte(0));
 
                 string s = Timeout.ToString();
@@ -1366,7 +1361,7 @@ namespace TFTPUtil
 			// The state must exist before the request leaves, the answer can come at once
 			State = CreateNewState(RemoteEndPoint,2,Filename,"octet",TransferSize);
 
-			Send(RemoteEndPoint,(byte[])MyBytes.ToArray(Type.GetType("System.Byte")));
+			Send(RemoteEndPoint,(byte[])MyBytes.ToArray(typeof(byte)));
 
         }//end GetFile
         /// <summary>
@@ -1405,20 +1400,20 @@ namespace TFTPUtil
                     
 				MyBytes.Add(Convert.ToByte(0));
 				
-				MyBytes.Add(Convert.ToByte(Convert.ToChar("o")));
-				MyBytes.Add(Convert.ToByte(Convert.ToChar("c")));
-				MyBytes.Add(Convert.ToByte(Convert.ToChar("t")));
-				MyBytes.Add(Convert.ToByte(Convert.ToChar("e")));
-				MyBytes.Add(Convert.ToByte(Convert.ToChar("t")));
+				MyBytes.Add(Convert.ToByte('o'));
+				MyBytes.Add(Convert.ToByte('c'));
+				MyBytes.Add(Convert.ToByte('t'));
+				MyBytes.Add(Convert.ToByte('e'));
+				MyBytes.Add(Convert.ToByte('t'));
 				MyBytes.Add(Convert.ToByte(0));
 
 				if(Filesize)
 				{
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("t")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("s")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("i")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("z")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("e")));
+					MyBytes.Add(Convert.ToByte('t'));
+					MyBytes.Add(Convert.ToByte('s'));
+					MyBytes.Add(Convert.ToByte('i'));
+					MyBytes.Add(Convert.ToByte('z'));
+					MyBytes.Add(Convert.ToByte('e'));
 					MyBytes.Add(Convert.ToByte(0));
 
 					long fileLength = checkfile.Length;
@@ -1432,13 +1427,13 @@ namespace TFTPUtil
 				}
 				if(TransferSize != DefaultBlockSize)
 				{
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("b")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("l")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("k")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("s")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("i")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("z")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("e")));
+					MyBytes.Add(Convert.ToByte('b'));
+					MyBytes.Add(Convert.ToByte('l'));
+					MyBytes.Add(Convert.ToByte('k'));
+					MyBytes.Add(Convert.ToByte('s'));
+					MyBytes.Add(Convert.ToByte('i'));
+					MyBytes.Add(Convert.ToByte('z'));
+					MyBytes.Add(Convert.ToByte('e'));
 					MyBytes.Add(Convert.ToByte(0));
 
 					string s = TransferSize.ToString();
@@ -1452,13 +1447,13 @@ namespace TFTPUtil
 				// The timeout option is only sent when it differs from 1
 				if(Timeout != 1)
 				{
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("t")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("i")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("m")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("e")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("o")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("u")));
-					MyBytes.Add(Convert.ToByte(Convert.ToChar("t")));
+					MyBytes.Add(Convert.ToByte('t'));
+					MyBytes.Add(Convert.ToByte('i'));
+					MyBytes.Add(Convert.ToByte('m'));
+					MyBytes.Add(Convert.ToByte('e'));
+					MyBytes.Add(Convert.ToByte('o'));
+					MyBytes.Add(Convert.ToByte('u'));
+					MyBytes.Add(Convert.ToByte('t'));
 					MyBytes.Add(Convert.ToByte(0));
 
 					string s = Timeout.ToString();
@@ -1475,10 +1470,10 @@ namespace TFTPUtil
 
 				State = CreateNewState(RemoteEndPoint,1,filename,"octet",TransferSize);
 
-				Send(RemoteEndPoint,(byte[])MyBytes.ToArray(Type.GetType("System.Byte")));
+				Send(RemoteEndPoint,(byte[])MyBytes.ToArray(typeof(byte)));
 			}
 			else
-				AddMsg(Level.Info,"File " + Filename.ToString() + " does not exist.");
+				AddMsg(Level.Info,"File " + Filename + " does not exist.");
         }//end PutFile
 
 		#region Properties
@@ -1688,5 +1683,5 @@ namespace TFTPUtil
         #endregion
 
 
-	}//end class TFTP
-}//end namespace TFTPServer
+	}//end class TFTPServerProcess
+}//end namespace TFTPUtil
