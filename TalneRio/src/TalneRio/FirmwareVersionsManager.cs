@@ -133,16 +133,16 @@ namespace TalneRio
                 if (fwFileParams.Length > GetRequiredItemsForHardware(parsedVersion.HardwareType))
                 {
                     FirmwareFile fwFile = new FirmwareFile();
-                    var fileparamers = fwFileParams.GetEnumerator();
+                    var fileParameters = fwFileParams.GetEnumerator();
                     // The line right after the "*" is the file's description, not a key/value
                     // pair.
-                    fileparamers.MoveNext();
-                    fwFile.FileDescription = (string)fileparamers.Current;
+                    fileParameters.MoveNext();
+                    fwFile.FileDescription = (string)fileParameters.Current;
 
-                    while (fileparamers.MoveNext())
+                    while (fileParameters.MoveNext())
                     {
                         // Lines without a "Key: value" form are ignored.
-                        Match paramMatch = Regex.Match((string)fileparamers.Current, @"(\w+):\s+(.+)");
+                        Match paramMatch = Regex.Match((string)fileParameters.Current, @"(\w+):\s+(.+)");
                         if (paramMatch.Success)
                         {
                             string param = paramMatch.Groups[1].ToString();

@@ -67,8 +67,7 @@ namespace TalneRio
         /// </summary>
         public void TFTPServerListener(object sender, TFTPServerTransferEventArgs e)
         {
-            object[] param = { e.NewProcess };
-            var myTFTPServerProcess = (TFTPServerProcess)param[0];
+            TFTPServerProcess myTFTPServerProcess = e.NewProcess;
             // Raises the connected event only once until the servers are stopped, which resets the
             // flag.
             if (_isFirstConnection)
